@@ -733,10 +733,11 @@ public class UserDefinedFunctions
         double remainingBalance = initialCost;
         var depreciationForPeriodOne = initialCost * rate * (month / 12.0);
         remainingBalance = remainingBalance - depreciationForPeriodOne;
+        depreciation = depreciationForPeriodOne;
         
         for (var i = 1; i < period; i++)
         {
-            if (period == usefulLife)
+            if (i == usefulLife)
             {
                 depreciation = remainingBalance * rate * (12 - month) / 12;
                 remainingBalance = remainingBalance - depreciation;

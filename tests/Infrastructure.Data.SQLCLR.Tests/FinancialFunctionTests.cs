@@ -57,6 +57,17 @@ public class FinancialFunctionTests
         Assert.Equal(3000, UserDefinedFunctions.VDB(10000, 1000, 5, 1, 1.5).Value, 2);
     }
 
+    [Theory]
+    [InlineData(1, 185912.96)]
+    [InlineData(3, 176765.31)]
+    [InlineData(6, 55898.10)]
+    [InlineData(7, 15867.89)]
+    public void DBDepreciatesTheDecliningBalanceFromAPartFirstYear(double period, double expected)
+    {
+        // 1,000,000 down to 100,000 over 6 years, 7 months of the first year: period 7 holds the last 5 months.
+        Assert.Equal(expected, UserDefinedFunctions.DB(1000000, 100000, 6, period, 7).Value, 2);
+    }
+
     [Fact]
     public void CreateNameBasedGuidGivesTheRfc4122Version5Guid()
     {
