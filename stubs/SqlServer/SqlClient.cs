@@ -27,7 +27,8 @@ namespace System.Data.SqlClient
             Connection = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = database, Mode = SqliteOpenMode.ReadOnly, Pooling = false }.ToString());
             Connection.Open();
 
-            // T-SQL that SQLite lacks: the [dbo] schema, YEAR(), MONTH(), GETDATE() and DATEADD(MM, n, date).
+            // T-SQL that SQLite lacks: the [dbo] schema, YEAR(), MONTH(), GETDATE() and DATEADD(MM, n, date);
+            // ExecuteReader turns ISNULL( into IFNULL( and quotes DATEADD's date part.
             using (var attach = Connection.CreateCommand())
             {
                 attach.CommandText = "ATTACH DATABASE $database AS dbo";
@@ -87,7 +88,7 @@ namespace System.Data.SqlClient
 
         public SqlParameter Add(string parameterName, SqlDbType sqlDbType)
         {
-            var parameter = new SqlParameter { ParameterName = parameterName, SqlDbType = sqlDbType };
+            var parameter = new SqlParameter { ParameterName = parameterName };
             Items.Add(parameter);
             return parameter;
         }
@@ -96,8 +97,6 @@ namespace System.Data.SqlClient
     public class SqlParameter
     {
         public string ParameterName { get; set; }
-
-        public SqlDbType SqlDbType { get; set; }
 
         public object Value { get; set; }
     }
