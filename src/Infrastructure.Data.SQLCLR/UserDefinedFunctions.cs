@@ -492,7 +492,7 @@ public class UserDefinedFunctions
             }
             catch (Exception)
             {
-                // do nothing
+                throw;
             }
         }
         
@@ -624,7 +624,7 @@ public class UserDefinedFunctions
             case InterestCalculationMode.FixedInterest:
                 var rate = APR / 100 / paymentFrequencyPerYear;
                 var nper = (termInMonths / 12.0) * paymentFrequencyPerYear;
-                result = Microsoft.VisualBasic.Financial.PV(rate, nper, Pmt, 0, DueDate.EndOfPeriod);
+                result = Microsoft.VisualBasic.Financial.PV(rate, nper, Pmt, FV, (DueDate)Due);
                 break;
         }
 
@@ -1872,7 +1872,7 @@ public class UserDefinedFunctions
             LoanPaymentFrequencyPerYear = loanPaymentFrequencyPerYear;
             LoanPaymentFrequencyPerYearDescription = loanPaymentFrequencyPerYearDescription;
             LoanGracePeriod = loanGracePeriod;
-            LoanLastPaymentDueDate = loanLastPaymentDueDate == null ? (SqlDateTime)new DateTime() : (SqlDateTime)loanLastPaymentDueDate;
+            LoanLastPaymentDueDate = loanLastPaymentDueDate == null ? SqlDateTime.Null : (SqlDateTime)loanLastPaymentDueDate;
             LoanBalance = loanBalance;
             LoanBalanceExpected = loanBalanceExpected == null ? (SqlDecimal)0 : (SqlDecimal)loanBalanceExpected;
             LoanDefaultAmount = loanDefaultAmount == null ? (SqlDecimal)0 : (SqlDecimal)loanDefaultAmount;

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Data.SqlTypes;
 using Xunit;
 using static ContextDatabase;
 
@@ -106,6 +107,17 @@ INSERT INTO vfin_CustomerAccounts VALUES ('dddddddd-0000-0000-0000-000000000002'
 
             Assert.Empty(Position(Account));
             Assert.Empty(Position(new Guid("dddddddd-0000-0000-0000-000000000002")));
+        }
+    }
+
+    [Fact]
+    public void ALoanThatCannotBeWorkedOutFailsTheQueryInsteadOfDroppingItsRow()
+    {
+        using (var database = new ContextDatabase())
+        {
+            database.Execute(Loan + "UPDATE vfin_LoanCases SET LoanRegistration_TermInMonths = NULL;");
+
+            Assert.Throws<SqlNullValueException>(() => Position(Account));
         }
     }
 }
