@@ -613,11 +613,11 @@ public class UserDefinedFunctions
         {
             case InterestCalculationMode.ReducingBalance:
                 amortizationTable = ReducingBalanceScheduleGivenPmt(paymentFrequencyPerYear: paymentFrequencyPerYear, termInMonths: termInMonths, APR: APR, Pmt: Pmt, roundingType: roundingType);
-                if (amortizationTable != null) foreach (var item in amortizationTable) result += (double)(double)item.PrincipalPayment.Value;
+                if (amortizationTable != null) foreach (var item in amortizationTable) result += (double)item.PrincipalPayment.Value;
                 break;
             case InterestCalculationMode.StraightLine:
                 amortizationTable = StraightLineScheduleGivenPmt(paymentFrequencyPerYear : paymentFrequencyPerYear, termInMonths : termInMonths, APR : APR, Pmt : Pmt, roundingType : roundingType);
-                if (amortizationTable != null) foreach (var item in amortizationTable) result += (double)(double)item.PrincipalPayment.Value;
+                if (amortizationTable != null) foreach (var item in amortizationTable) result += (double)item.PrincipalPayment.Value;
                 break;
             case InterestCalculationMode.StraightLineAmortization:
             case InterestCalculationMode.DiminishingBalanceAmortization:
@@ -880,8 +880,8 @@ public class UserDefinedFunctions
         
         foreach (var result in amortizationTable2)
         {
-            interestTable += (double)(double)result.InterestPayment.Value;
-            principalTable += (double)(double)result.PrincipalPayment.Value;
+            interestTable += (double)result.InterestPayment.Value;
+            principalTable += (double)result.PrincipalPayment.Value;
         }
         
         var interest = interestTable / nper;
