@@ -396,25 +396,25 @@ public class UserDefinedFunctions
                                 sourceConnection.Open();
                                 
                                 // Accrued Interest Receivable
-                                using (var principalBalanceCommand = new SqlCommand("SELECT ISNULL(SUM([dbo].[vfin_JournalEntries].[Amount]),0) AS Balance FROM [dbo].[vfin_JournalEntries] WHERE [dbo].[vfin_JournalEntries].[CustomerAccountId] = @CustomerAccountId AND [dbo].[vfin_JournalEntries].[ChartOfAccountId] = @ChartOfAccountId AND CASE WHEN @TransactionDateFilter = 1 THEN [dbo].[vfin_JournalEntries].ValueDate WHEN @TransactionDateFilter = 2 THEN [dbo].[vfin_JournalEntries].[CreatedDate] END < @CutOffDate", sourceConnection))
+                                using (var accruedBalanceCommand = new SqlCommand("SELECT ISNULL(SUM([dbo].[vfin_JournalEntries].[Amount]),0) AS Balance FROM [dbo].[vfin_JournalEntries] WHERE [dbo].[vfin_JournalEntries].[CustomerAccountId] = @CustomerAccountId AND [dbo].[vfin_JournalEntries].[ChartOfAccountId] = @ChartOfAccountId AND CASE WHEN @TransactionDateFilter = 1 THEN [dbo].[vfin_JournalEntries].ValueDate WHEN @TransactionDateFilter = 2 THEN [dbo].[vfin_JournalEntries].[CreatedDate] END < @CutOffDate", sourceConnection))
                                 {
-                                    var customerAccountIdParam = principalBalanceCommand.Parameters.Add("@CustomerAccountId", SqlDbType.UniqueIdentifier);
+                                    var customerAccountIdParam = accruedBalanceCommand.Parameters.Add("@CustomerAccountId", SqlDbType.UniqueIdentifier);
                                     customerAccountIdParam.Value = loanCase.CustomerAccountId;
 
-                                    var chartOfAccountIdParam = principalBalanceCommand.Parameters.Add("@ChartOfAccountId", SqlDbType.UniqueIdentifier);
+                                    var chartOfAccountIdParam = accruedBalanceCommand.Parameters.Add("@ChartOfAccountId", SqlDbType.UniqueIdentifier);
                                     chartOfAccountIdParam.Value = loanCase.LoanProductInterestReceivableChartOfAccountId;
 
-                                    var cutOffDateParam = principalBalanceCommand.Parameters.Add("@CutOffDate", SqlDbType.DateTime);
+                                    var cutOffDateParam = accruedBalanceCommand.Parameters.Add("@CutOffDate", SqlDbType.DateTime);
                                     cutOffDateParam.Value = DateAndTime.Now;
 
-                                    var transactionDateFilterParam = principalBalanceCommand.Parameters.Add("@TransactionDateFilter", SqlDbType.Int);
+                                    var transactionDateFilterParam = accruedBalanceCommand.Parameters.Add("@TransactionDateFilter", SqlDbType.Int);
                                     transactionDateFilterParam.Value = (int)TransactionDateFilter.ValueDate; // 1 = Value Date; 2= Created Date
 
-                                    using (var principalBalanceCommandReader = principalBalanceCommand.ExecuteReader())
+                                    using (var accruedBalanceCommandReader = accruedBalanceCommand.ExecuteReader())
                                     {
-                                    while (principalBalanceCommandReader.Read())
+                                    while (accruedBalanceCommandReader.Read())
                                     {
-                                    accruedInterestReceivable = principalBalanceCommandReader.GetSqlDecimal(0);
+                                    accruedInterestReceivable = accruedBalanceCommandReader.GetSqlDecimal(0);
                                     }
                                     }
                                 }
